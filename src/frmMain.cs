@@ -40,6 +40,7 @@ namespace MicroUpgrade
         private bool bRecInProgress;
         private bool bProgramInProgress;
         private bool bStopPlay;
+        private bool bCloseAfterPlay;
         private MCIAudio mciplayer;
         private RegistryKey rk;
         public frmMain()
@@ -120,6 +121,7 @@ namespace MicroUpgrade
             mnuExit.Text = "Esci";
             mnuCalibrate.Text = "Calibrazione audio";
             mnuOption.MenuItems.Add(mnuComSetting);
+            mnuOption.MenuItems.Add(mnuCalibrate);
             mnuOption.MenuItems.Add(mnuSep);
             mnuOption.MenuItems.Add(mnuExit);
             mnuHelp.Text = "Aiuto";
@@ -272,17 +274,15 @@ namespace MicroUpgrade
 
         private void frmMain_Close(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Closing while audio is playing first presses the button to request a stop, then
-            // pumps messages until the playing loop clears bRecInProgress; without the pumping
-            // that loop could never run and the wait would never end.
+            // Closing while audio is playing presses the button to request a stop and cancels this
+            // close: the playing loop sits below this handler on the same thread, so it cannot end
+            // while we wait here. The loop closes the form again once the audio has stopped.
             if (bRecInProgress)
             {
                 btnProg.PerformClick();
-                while (bRecInProgress)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    Application.DoEvents();
-                }
+                bCloseAfterPlay = true;
+                e.Cancel = true;
+                return;
             }
             // The programming thread is aborted on close so it cannot keep the process alive or
             // touch disposed controls after the form is gone.
@@ -472,6 +472,8 @@ namespace MicroUpgrade
 
             bStopPlay = false;
             bRecInProgress = false;
+            if (bCloseAfterPlay)
+                Close();
         }
 
         private void RecAudio()
@@ -532,6 +534,8 @@ namespace MicroUpgrade
                 btnProg.Text = "Rec Audio";
             bRecInProgress = false;
             lblRecInfo.Hide();
+            if (bCloseAfterPlay)
+                Close();
         }
 
         private void mciplayer_OnEndPlay(object sender, string bState)
