@@ -79,7 +79,7 @@ public class App
         return (MenuItem)m;
     }
 
-    // Clicks a menu item or button that may open a modal dialog, without waiting for it.
+    // Clicks a menu item that may open a modal dialog, without waiting for the dialog.
     public void Click(MenuItem item)
     {
         Post(item.PerformClick);

@@ -27,6 +27,7 @@ public class ProgrammingTests : IDisposable
     {
         if (board != null && !board.HasExited)
             board.Kill();
+        Directory.Delete(dir, true);
     }
 
     // Presses Aggiorna and OK, and returns the message box that ends the run with the log beside it.
