@@ -317,9 +317,11 @@ namespace MicroUpgrade
                 // created it.
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"Software\Dalvidor\Upgrade", true);
                 rk.SetValue("ComPort", _PortName);
+                rk.Close();
                 lblPort.Text = string.Format("Porta {0}", _PortName);
                 prog.PortName = _PortName;
             }
+            dlg.Dispose();
         }
 
         private void mnuCalibrate_Click(object sender, EventArgs e)
@@ -379,6 +381,7 @@ namespace MicroUpgrade
 
                     frmMessage frm = new frmMessage(1);
                     frm.ShowDialog();
+                    frm.Dispose();
                     // Cancelling the confirmation dialog returns with bProgramInProgress and
                     // bStart already set, so a later OnProg event will still be handled.
                     if (frm.DialogResult == DialogResult.Cancel)
@@ -466,7 +469,7 @@ namespace MicroUpgrade
             mnuCalibrate.Checked = false;
             btnProg.Enabled = true;
             if (bProgramFlash)
-                btnProg.Text = "Programma";
+                btnProg.Text = "Aggiorna";
             else
                 btnProg.Text = "Rec Audio";
 
@@ -529,7 +532,7 @@ namespace MicroUpgrade
             lblRecInfo.Text = "";
             btnProg.Enabled = true;
             if (bProgramFlash)
-                btnProg.Text = "Programma";
+                btnProg.Text = "Aggiorna";
             else
                 btnProg.Text = "Rec Audio";
             bRecInProgress = false;
