@@ -4,7 +4,7 @@ using System.Text;
 
 namespace MicroUpgrade
 {
-    public delegate void MciEventHandler(object sender, string bState);
+    public delegate void MciEventHandler(object sender, string sState);
 
     /// <summary>
     /// Riproduzione dei file audio tramite i comandi MCI di Windows (winmm.dll).

@@ -541,9 +541,9 @@ namespace MicroUpgrade
                 Close();
         }
 
-        private void mciplayer_OnEndPlay(object sender, string bState)
+        private void mciplayer_OnEndPlay(object sender, string sState)
         {
-            lblLog.Text = bState;
+            lblLog.Text = sState;
         }
 
         private void LoadMaster()
