@@ -354,10 +354,10 @@ namespace MicroUpgrade
 
         private void mnuOptions_Click(object sender, System.EventArgs e)
         {
-            if ((MenuItem)sender == mnuRecAudio)
+            if (sender == mnuRecAudio)
             {
             }
-            else if ((MenuItem)sender == mnuFlashProgram)
+            else if (sender == mnuFlashProgram)
             {
             }
         }
@@ -413,7 +413,6 @@ namespace MicroUpgrade
             if (!bProgramInProgress)
                 return;
 
-            Programmer p = (Programmer)sender;
             bProgramInProgress = false;
 
             btnProg.Enabled = true;
@@ -556,23 +555,19 @@ namespace MicroUpgrade
             int cks = 0;
             for (int i = 0; i < binfile.Length; i++)
             {
-                cks += (int)binfile[i];
+                cks += binfile[i];
             }
-            string sTmp = string.Format("{0:x}", cks);
-
-            lblProgram.Text = string.Format("MASTER: dim {0} bytes - cks {1}", binfile.Length.ToString(), sTmp.ToUpper());
+            lblProgram.Text = string.Format("MASTER: dim {0} bytes - cks {1:X}", binfile.Length, cks);
 
             binfileS = (byte[])res.GetObject("BinSlave");
             cks = 0;
             for (int i = 0; i < binfileS.Length; i++)
             {
-                cks += (int)binfileS[i];
+                cks += binfileS[i];
             }
-            sTmp = string.Format("{0:x}", cks);
-
             // The slave figures are appended to the master text, so the status bar always shows
             // master first, then slave.
-            lblProgram.Text += string.Format("  |  SLAVE: dim {0} bytes - cks {1}", binfileS.Length.ToString(), sTmp.ToUpper());
+            lblProgram.Text += string.Format("  |  SLAVE: dim {0} bytes - cks {1:X}", binfileS.Length, cks);
         }
     }
 }
